@@ -250,7 +250,7 @@ internal sealed class CompositeSession : IDisposable
         // with DEPTH 3 and N 3 this is slot 0.
         var st = feed.Staging[(int)((feed.N - CaptureSession.DEPTH) % CaptureSession.DEPTH)];
 
-        var mapD = _ctx.Map(st, 0, MapMode.Read, MapFlags.None);
+        var mapD = _ctx.Map(st, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         // Pump draws Latest under this same lock, so a half-written frame is never painted.
         lock (feed)
         {
