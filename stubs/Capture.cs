@@ -75,7 +75,7 @@ namespace Windows.Graphics.Capture
     {
         private GraphicsCaptureItem _item = null!;
         private readonly GraphicsCaptureSession _session = new();
-        private long _last = long.MinValue / 2;
+        private long _last;
 
         public static Direct3D11CaptureFramePool CreateFreeThreaded(IDirect3DDevice device, DirectXPixelFormat format,
             int buffers, SizeInt32 size) => new();
