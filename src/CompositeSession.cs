@@ -56,6 +56,7 @@ internal sealed class CompositeSession : IDisposable
 
     private ID3D11Device _device = null!;
     private ID3D11DeviceContext _ctx = null!;
+    private IDirect3DDevice? _winrt;
     private Thread? _thread;
     private readonly List<MonitorFeed> _feeds = new();
     private volatile bool _running;
@@ -74,7 +75,7 @@ internal sealed class CompositeSession : IDisposable
     {
         if (_running) return;
         var (dev, ctx, winrt) = Interop.CreateDevice();
-        _device = dev; _ctx = ctx;
+        _device = dev; _ctx = ctx; _winrt = winrt;
 
         // still images first: no capture session behind them
         for (int i = 0; i < _slots.Count; i++)
@@ -114,59 +115,64 @@ internal sealed class CompositeSession : IDisposable
     private MonitorFeed BuildFeed(Interop.MonitorInfo mon, IDirect3DDevice winrt)
     {
         var f = new MonitorFeed { Device = mon.Device };
-        f.Item = Interop.CreateItemForMonitor(mon.Handle)
-            ?? throw new InvalidOperationException($"CreateForMonitor failed for {mon.Device}");
-        f.Item.Closed += (_, _) =>
-        {
-            // Closed events during or after Dispose are dropped, since _running is cleared first
-            // there.
-            if (_running) _onStopped($"capture item closed ({mon.Device})");
-        };
-        // Free-threaded so frames can be taken from Pump without a dispatcher; two buffers keep
-        // the pool from stalling between drains.
-        f.Pool = Direct3D11CaptureFramePool.CreateFreeThreaded(winrt, DirectXPixelFormat.B8G8R8A8UIntNormalized,
-            2, f.Item.Size);
-        f.Session = f.Pool.CreateCaptureSession(f.Item);
+        // A feed that fails partway is disposed here, since the caller never gets it.
         try
         {
-            // Borderless access is best effort; if the request fails or times out the yellow
-            // border stays and capture still runs.
-            GraphicsCaptureAccess.RequestAccessAsync(GraphicsCaptureAccessKind.Borderless).AsTask().Wait(TimeSpan.FromSeconds(5));
-            f.Session.IsBorderRequired = false;
-        }
-        catch { }
-        f.Session.IsCursorCaptureEnabled = true;
-        if (_excludeHwnd != 0) Interop.TrySetWindowExclusionList(f.Session, new[] { _excludeHwnd });
-
-        // widest slot on this monitor decides how far to minify
-        int minW = _slots.Where(s => s.Device == mon.Device).Select(s => s.W).DefaultIfEmpty(1).Max();
-        int W = f.Item.Size.Width, H = f.Item.Size.Height;
-        f.OutW = W; f.OutH = H; f.Mip = 0;
-        // Halve while the next level is still at least as wide as the widest slot; a 3840x2160
-        // monitor with a 900-wide slot stops at mip 2, 960x540. The cap of 12 bounds the loop.
-        while (f.OutW / 2 >= minW && f.OutH / 2 >= 1 && f.Mip < 12) { f.OutW /= 2; f.OutH /= 2; f.Mip++; }
-
-        // MipLevels 0 asks for the full chain down to 1x1, and GenerateMips needs both
-        // render-target and shader-resource binding.
-        f.MipTex = _device.CreateTexture2D(new Texture2DDescription
-        {
-            Width = (uint)W, Height = (uint)H, MipLevels = 0, ArraySize = 1,
-            Format = Format.B8G8R8A8_UNorm, SampleDescription = new(1, 0),
-            Usage = ResourceUsage.Default, BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource,
-            CPUAccessFlags = CpuAccessFlags.None, MiscFlags = ResourceOptionFlags.GenerateMips,
-        });
-        f.Srv = _device.CreateShaderResourceView(f.MipTex);
-        f.Staging = new ID3D11Texture2D[CaptureSession.DEPTH];
-        for (int i = 0; i < CaptureSession.DEPTH; i++)
-            f.Staging[i] = _device.CreateTexture2D(new Texture2DDescription
+            f.Item = Interop.CreateItemForMonitor(mon.Handle)
+                ?? throw new InvalidOperationException($"CreateForMonitor failed for {mon.Device}");
+            f.Item.Closed += (_, _) =>
             {
-                Width = (uint)f.OutW, Height = (uint)f.OutH, MipLevels = 1, ArraySize = 1,
+                // Closed events during or after Dispose are dropped, since _running is cleared first
+                // there.
+                if (_running) _onStopped($"capture item closed ({mon.Device})");
+            };
+            // Free-threaded so frames can be taken from Pump without a dispatcher; two buffers keep
+            // the pool from stalling between drains.
+            f.Pool = Direct3D11CaptureFramePool.CreateFreeThreaded(winrt, DirectXPixelFormat.B8G8R8A8UIntNormalized,
+                2, f.Item.Size);
+            f.Session = f.Pool.CreateCaptureSession(f.Item);
+            try
+            {
+                // Borderless access is best effort; if the request fails or times out the yellow
+                // border stays and capture still runs.
+                GraphicsCaptureAccess.RequestAccessAsync(GraphicsCaptureAccessKind.Borderless).AsTask().Wait(TimeSpan.FromSeconds(5));
+                f.Session.IsBorderRequired = false;
+            }
+            catch { }
+            f.Session.IsCursorCaptureEnabled = true;
+            if (_excludeHwnd != 0) Interop.TrySetWindowExclusionList(f.Session, new[] { _excludeHwnd });
+
+            // widest slot on this monitor decides how far to minify
+            int minW = _slots.Where(s => s.Device == mon.Device).Select(s => s.W).DefaultIfEmpty(1).Max();
+            int W = f.Item.Size.Width, H = f.Item.Size.Height;
+            f.OutW = W; f.OutH = H; f.Mip = 0;
+            // Halve while the next level is still at least as wide as the widest slot; a 3840x2160
+            // monitor with a 900-wide slot stops at mip 2, 960x540. The cap of 12 bounds the loop.
+            while (f.OutW / 2 >= minW && f.OutH / 2 >= 1 && f.Mip < 12) { f.OutW /= 2; f.OutH /= 2; f.Mip++; }
+
+            // MipLevels 0 asks for the full chain down to 1x1, and GenerateMips needs both
+            // render-target and shader-resource binding.
+            f.MipTex = _device.CreateTexture2D(new Texture2DDescription
+            {
+                Width = (uint)W, Height = (uint)H, MipLevels = 0, ArraySize = 1,
                 Format = Format.B8G8R8A8_UNorm, SampleDescription = new(1, 0),
-                Usage = ResourceUsage.Staging, BindFlags = BindFlags.None,
-                CPUAccessFlags = CpuAccessFlags.Read, MiscFlags = ResourceOptionFlags.None,
+                Usage = ResourceUsage.Default, BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource,
+                CPUAccessFlags = CpuAccessFlags.None, MiscFlags = ResourceOptionFlags.GenerateMips,
             });
-        f.Latest = new Bitmap(f.OutW, f.OutH, PixelFormat.Format32bppArgb);
-        return f;
+            f.Srv = _device.CreateShaderResourceView(f.MipTex);
+            f.Staging = new ID3D11Texture2D[CaptureSession.DEPTH];
+            for (int i = 0; i < CaptureSession.DEPTH; i++)
+                f.Staging[i] = _device.CreateTexture2D(new Texture2DDescription
+                {
+                    Width = (uint)f.OutW, Height = (uint)f.OutH, MipLevels = 1, ArraySize = 1,
+                    Format = Format.B8G8R8A8_UNorm, SampleDescription = new(1, 0),
+                    Usage = ResourceUsage.Staging, BindFlags = BindFlags.None,
+                    CPUAccessFlags = CpuAccessFlags.Read, MiscFlags = ResourceOptionFlags.None,
+                });
+            f.Latest = new Bitmap(f.OutW, f.OutH, PixelFormat.Format32bppArgb);
+            return f;
+        }
+        catch { f.Dispose(); throw; }
     }
 
     // Runs on its own background thread: drains every feed's pool, then
@@ -278,9 +284,10 @@ internal sealed class CompositeSession : IDisposable
         _feeds.Clear();
         foreach (var still in _stills.Values) try { still.Dispose(); } catch { }
         _stills.Clear();
-        // The context and device go last, after every texture and view made from them.
+        // The devices go last, after every pool, texture and view made from them.
+        try { _winrt?.Dispose(); } catch { }
         try { _ctx?.Dispose(); } catch { }
         try { _device?.Dispose(); } catch { }
-        _ctx = null!; _device = null!;
+        _ctx = null!; _device = null!; _winrt = null;
     }
 }

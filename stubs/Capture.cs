@@ -15,7 +15,7 @@ using Windows.UI;
 namespace Windows.Graphics { public record struct DisplayId(ulong Value); public record struct SizeInt32(int Width, int Height); }
 namespace Windows.UI { public record struct WindowId(ulong Value); }
 namespace Windows.Graphics.DirectX { public enum DirectXPixelFormat { B8G8R8A8UIntNormalized } }
-namespace Windows.Graphics.DirectX.Direct3D11 { public interface IDirect3DDevice { } public interface IDirect3DSurface { } }
+namespace Windows.Graphics.DirectX.Direct3D11 { public interface IDirect3DDevice : IDisposable { } public interface IDirect3DSurface { } }
 
 namespace Windows.Graphics.Capture
 {

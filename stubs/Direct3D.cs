@@ -114,7 +114,7 @@ namespace Vortice.Direct3D11
             return default;
         }
 
-        private sealed class Direct3DDevice : IDirect3DDevice { }
+        private sealed class Direct3DDevice : IDirect3DDevice { public void Dispose() { } }
     }
 
     public class ID3D11Texture2D : ComObject
