@@ -31,7 +31,7 @@ internal sealed class CompositeSession : IDisposable
         public Bitmap Latest = null!;                  // coherent whole frame; guard with lock(this)
         public int Mip;
         public int OutW, OutH;
-        public long N;
+        public long Frames;
 
         public void Dispose()
         {
@@ -246,15 +246,15 @@ internal sealed class CompositeSession : IDisposable
         _ctx.GenerateMips(feed.Srv);
         // Staging is sized to the chosen level, so the copy source must be exactly level Mip of
         // the chain.
-        _ctx.CopySubresourceRegion(feed.Staging[(int)(feed.N % CaptureSession.DEPTH)], 0, 0, 0, 0, feed.MipTex, (uint)feed.Mip);
+        _ctx.CopySubresourceRegion(feed.Staging[(int)(feed.Frames % CaptureSession.DEPTH)], 0, 0, 0, 0, feed.MipTex, (uint)feed.Mip);
 
         // The ring needs DEPTH frames queued before the first read; with DEPTH 3, frames 0 and 1
         // only stage, and frame 2 reads the slot written two frames earlier, so the mapped copy is
         // not still in flight.
-        if (feed.N++ < CaptureSession.DEPTH - 1) return true;
-        // After the increment N counts staged frames, so N - DEPTH is the oldest slot still held;
-        // with DEPTH 3 and N 3 this is slot 0.
-        var st = feed.Staging[(int)((feed.N - CaptureSession.DEPTH) % CaptureSession.DEPTH)];
+        if (feed.Frames++ < CaptureSession.DEPTH - 1) return true;
+        // After the increment Frames counts staged frames, so Frames - DEPTH is the oldest slot still
+        // held; with DEPTH 3 and Frames 3 this is slot 0.
+        var st = feed.Staging[(int)((feed.Frames - CaptureSession.DEPTH) % CaptureSession.DEPTH)];
 
         var mapD = _ctx.Map(st, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         // Pump draws Latest under this same lock, so a half-written frame is never painted.
