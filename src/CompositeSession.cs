@@ -256,7 +256,7 @@ internal sealed class CompositeSession : IDisposable
         // held; with DEPTH 3 and Frames 3 this is slot 0.
         var st = feed.Staging[(int)((feed.Frames - CaptureSession.DEPTH) % CaptureSession.DEPTH)];
 
-        var mapD = _ctx.Map(st, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
+        var mapped = _ctx.Map(st, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         // Pump draws Latest under this same lock, so a half-written frame is never painted.
         lock (feed)
         {
@@ -265,7 +265,7 @@ internal sealed class CompositeSession : IDisposable
             // Copy row by row because the mapped row pitch can be wider than the bitmap stride;
             // only OutW * 4 bytes of each row are pixels.
             for (int y = 0; y < feed.OutH; y++)
-                Buffer.MemoryCopy((void*)((byte*)mapD.DataPointer + y * (int)mapD.RowPitch),
+                Buffer.MemoryCopy((void*)((byte*)mapped.DataPointer + y * (int)mapped.RowPitch),
                                   (void*)((byte*)bd.Scan0 + y * bd.Stride),
                                   bd.Stride, feed.OutW * 4);
             feed.Latest.UnlockBits(bd);
