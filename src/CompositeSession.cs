@@ -265,8 +265,8 @@ internal sealed class CompositeSession : IDisposable
             // Copy row by row because the mapped row pitch can be wider than the bitmap stride;
             // only OutW * 4 bytes of each row are pixels.
             for (int y = 0; y < feed.OutH; y++)
-                Buffer.MemoryCopy((void*)((byte*)mapped.DataPointer + y * (int)mapped.RowPitch),
-                                  (void*)((byte*)bd.Scan0 + y * bd.Stride),
+                Buffer.MemoryCopy((byte*)mapped.DataPointer + y * (int)mapped.RowPitch,
+                                  (byte*)bd.Scan0 + y * bd.Stride,
                                   bd.Stride, feed.OutW * 4);
             feed.Latest.UnlockBits(bd);
         }
